@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace MusicShareClient
 {
@@ -39,6 +40,38 @@ namespace MusicShareClient
         public static string GetAbsolutePath(this string networkPath)
         {
             return "/" + networkPath.GetFolderName();
+        }
+
+        /// <summary>
+        /// Null gives null, so a share without a password keeps none.
+        /// </summary>
+        public static System.Security.SecureString SecureString(this string str)
+        {
+            if (str == null)
+                return null;
+            var secure = new System.Security.SecureString();
+            foreach (var c in str)
+                secure.AppendChar(c);
+            secure.MakeReadOnly();
+            return secure;
+        }
+
+        /// <summary>
+        /// Null gives null.
+        /// </summary>
+        public static string ConvertToUnsecureString(this System.Security.SecureString secure)
+        {
+            if (secure == null)
+                return null;
+            var unmanaged = Marshal.SecureStringToGlobalAllocUnicode(secure);
+            try
+            {
+                return Marshal.PtrToStringUni(unmanaged);
+            }
+            finally
+            {
+                Marshal.ZeroFreeGlobalAllocUnicode(unmanaged);
+            }
         }
     }
 }

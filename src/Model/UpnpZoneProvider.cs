@@ -273,16 +273,16 @@ namespace MusicShareClient.Model
             try
             {
                 UPnPCreateSubscribeQueue Q = new UPnPCreateSubscribeQueue();
-                if (_uPnPHelper.InvokeActionOnContentDirectory(Q) == UPnPHelper.ActionStatus.OK)
+                if (_uPnPHelper.InvokeActionOnContentDirectory(Q) == UPnPHelper.ActionStatus.Success)
                 {
                     UPnPSubscribe S = new UPnPSubscribe(Q.QueueID, "/norlanor/shares");
-                    if (_uPnPHelper.InvokeActionOnContentDirectory(S) == UPnPHelper.ActionStatus.OK)
+                    if (_uPnPHelper.InvokeActionOnContentDirectory(S) == UPnPHelper.ActionStatus.Success)
                     {
                         UPnPReadSubscribeQueue Q2 = new UPnPReadSubscribeQueue(Q.QueueID);
                         while (true)
                         {
                             var result = _uPnPHelper.InvokeActionOnContentDirectory(Q2);
-                            if (result == UPnPHelper.ActionStatus.OK)
+                            if (result == UPnPHelper.ActionStatus.Success)
                             {
                                 if (!string.IsNullOrEmpty(Q2.Events))
                                 {

@@ -78,4 +78,71 @@ namespace UPnP
 		public int Count { set { InParameters[2] = value; } }
 		public int UpdateID { set { InParameters[3] = value; } }
 	}
+
+	class UPnPGetSystemID : UPnPServiceAction
+	{
+		public UPnPGetSystemID() : base("GetSystemID", 0)
+		{
+		}
+
+		public string SystemID { get { return (string)OutArray[0]; } }
+	}
+
+	class UPnPGetActive : UPnPServiceAction
+	{
+		public UPnPGetActive() : base("GetActive", 0)
+		{
+		}
+
+		public bool Active { get { return (bool)OutArray[0]; } }
+	}
+
+	class UPnPUpdateObject : UPnPServiceAction
+	{
+		public UPnPUpdateObject(string objectId, string currentValue, string newValue) : base("UpdateObject", 3)
+		{
+			ObjectID = objectId;
+			CurrentTagValue = currentValue;
+			NewTagValue = newValue;
+		}
+
+		public string ObjectID { set { InParameters[0] = value; } }
+		public string CurrentTagValue { set { InParameters[1] = value; } }
+		public string NewTagValue { set { InParameters[2] = value; } }
+	}
+
+	class UPnPCreateSubscribeQueue : UPnPServiceAction
+	{
+		public UPnPCreateSubscribeQueue() : base("X_NORLANOR_CreateSubscribeQueue", 0)
+		{
+		}
+
+		public UInt32 QueueID { get { return (UInt32)OutArray[0]; } }
+	}
+
+	class UPnPSubscribe : UPnPServiceAction
+	{
+		public UPnPSubscribe(UInt32 queueId, string objectId) : base("X_NORLANOR_Subscribe", 2)
+		{
+			QueueID = queueId;
+			ObjectID = objectId;
+		}
+
+		public UInt32 QueueID { set { InParameters[0] = value; } }
+		public string ObjectID { set { InParameters[1] = value; } }
+	}
+
+	class UPnPReadSubscribeQueue : UPnPServiceAction
+	{
+		/// <summary>
+		/// Events is a JSON array of the object ids changed since the last read, "[]" when none.
+		/// </summary>
+		public UPnPReadSubscribeQueue(UInt32 queueId) : base("X_NORLANOR_ReadSubscribeQueue", 1)
+		{
+			QueueID = queueId;
+		}
+
+		public UInt32 QueueID { set { InParameters[0] = value; } }
+		public string Events { get { return (string)OutArray[0]; } }
+	}
 }

@@ -249,7 +249,7 @@ namespace MusicShareClient.Model.Helpers
                     if (found)
                         ZoneShareList[i].updateJsonShare(JsonObjList[j]);
                     else
-                        ZoneShareList.Add(new NetworkShare(typeof(NetworkShare), ss, JsonObjList[j]));
+                        ZoneShareList.Add(new NetworkShare(ss, JsonObjList[j]));
 
                     j++;
                 }
@@ -280,7 +280,7 @@ namespace MusicShareClient.Model.Helpers
                 var j = 0;
                 foreach (var ss in lst)
                 {
-                    ZoneShareList.Add(new NetworkShare(typeof(NetworkShare), ss, JsonObjList[j]));
+                    ZoneShareList.Add(new NetworkShare(ss, JsonObjList[j]));
                     j++;
                 }
             }

@@ -27,8 +27,8 @@ namespace MusicShareClient.Model.Helpers
            
             var autoResetEvent = new AutoResetEvent(false);
             Logger.Info("Create UPnPDeviceFinder");
-            // The finder is created from its COM class id.
-            var finder = (UPnPDeviceFinder) Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("E2085F28-FEB7-404A-B8E7-E659BDEAAA02")));
+            // With Windows' interop assembly this creates the UPnPDeviceFinder COM class.
+            var finder = new UPnPDeviceFinder();
             Logger.Info("Create UPnPDeviceDiscoveryCallBack");
             var callback = new DiscoveryCallback {Event = autoResetEvent};
             while (true)
