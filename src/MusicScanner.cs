@@ -84,6 +84,8 @@ namespace MusicShareClient
                     foreach (var hits in tophit)
                     {
                         var di = new DirectoryInfo(hits);
+                        if (Results.Any(alreadyFound => di.FullName == alreadyFound.Path))
+                            continue;
                         var dir = new ScanResult(di.Name, di.FullName, false);
                         // A folder with exactly 50 is not reported.
                         if (dir.FileCount > 50)
@@ -113,28 +115,35 @@ namespace MusicShareClient
             //Skip already found folders
             if (Results.Any(alreadyFound => directory == alreadyFound.Path))
                 return;
-            // Any exception, such as access denied, silently ends the search of this directory,
-            // including its remaining subdirectories.
+            // An exception, such as access denied, while listing this directory silently ends its
+            // search; one while testing a subdirectory skips only that subdirectory.
             try
             {
                 var subDirectory = Directory.GetDirectories(directory);
                 foreach (var subdir in subDirectory)
                 {
-                    var dirInfo = new DirectoryInfo(subdir);
-                    // Case-insensitive substring test on the whole path. "D:\My Windows
-                    // Stuff\Music" is skipped because it contains "windows".
-                    var isExcluded = _excludedDirectories.Any(d=>subdir.ToLower().Contains(d.ToLower()));
-                    if (!isExcluded && !dirInfo.Name.StartsWith("Users") && !dirInfo.Name.StartsWith(".") && !dirInfo.Attributes.HasFlag(FileAttributes.Hidden))
+                    try
                     {
-                        var notAdded = !Results.Any(AlreadyFound => subdir == AlreadyFound.Path);
-                        if (notAdded)
+                        var dirInfo = new DirectoryInfo(subdir);
+                        // Case-insensitive test on the folder's own name, so "D:\My Windows
+                        // Stuff\Music" is searched but "C:\Windows" is not.
+                        var isExcluded = _excludedDirectories.Any(d => string.Equals(dirInfo.Name, d, StringComparison.OrdinalIgnoreCase));
+                        if (!isExcluded && !dirInfo.Name.StartsWith("Users") && !dirInfo.Name.StartsWith(".") && !dirInfo.Attributes.HasFlag(FileAttributes.Hidden))
                         {
-                            var newDir = new ScanResult(dirInfo.Name, dirInfo.FullName, false);
-                            if (newDir.FileCount > 50)
+                            var notAdded = !Results.Any(AlreadyFound => subdir == AlreadyFound.Path);
+                            if (notAdded)
                             {
-                                FolderFound = newDir;
+                                var newDir = new ScanResult(dirInfo.Name, dirInfo.FullName, false);
+                                if (newDir.FileCount > 50)
+                                {
+                                    FolderFound = newDir;
+                                }
                             }
                         }
+                    }
+                    catch
+                    {
+
                     }
                 }
             }

@@ -202,17 +202,21 @@ namespace MusicShareClient
 
         private void DetermineLocalPath()
         {
-            // Only shares on this computer are looked up through WMI. The first Win32_Share whose
-            // name ends NetworkPath supplies LocalPath; with no match it stays null.
+            // Only shares on this computer are looked up through WMI. The Win32_Share whose name
+            // is NetworkPath's last segment, in any case, supplies LocalPath; with no match it
+            // stays null.
             if (MachineName.ToUpper() == Environment.MachineName)
             {
-                var allShares = new ManagementObjectSearcher("select * from Win32_Share");
-                foreach (ManagementObject mo in allShares.Get())
+                using (var allShares = new ManagementObjectSearcher("select * from Win32_Share"))
+                using (var shares = allShares.Get())
                 {
-                    if (NetworkPath.EndsWith(mo["Name"] as string))
+                    foreach (ManagementObject mo in shares)
                     {
-                        LocalPath = mo["Path"] as string;
-                        break;
+                        if (string.Equals(NetworkPath.Split('/', '\\').Last(), mo["Name"] as string, StringComparison.OrdinalIgnoreCase))
+                        {
+                            LocalPath = mo["Path"] as string;
+                            break;
+                        }
                     }
                 }
             }

@@ -29,6 +29,7 @@ namespace MusicShareClient
 
         #endregion
         private Boolean _running = true;
+        private volatile int _loop;
 
         public RotaryProgressIndicator()
         {
@@ -39,26 +40,27 @@ namespace MusicShareClient
 
         /// <summary>
         /// Each time the control becomes visible a new background loop starts. Hiding it clears
-        /// _running, so the loop ends after its current sleep.
+        /// _running, and each change moves _loop on, so the loop ends after its current sleep.
         /// </summary>
         private void RotaryProgressIndicatorIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             _running = this.IsVisible;
+            var loop = ++_loop;
             if (_running == false)
             {
                 return;
             }
             Task.Factory.StartNew(() =>
             {
-                while (_running)
+                while (_running && loop == _loop)
                 {
                     Thread.Sleep(100);
                     // Zero means not yet set, so this runs only until a nonzero value is stored.
-                    // Half the height is used for both X and Y, so a 40-high image turns about
-                    // (20, 20).
+                    // Half the height, read on the UI thread, is used for both X and Y, so a
+                    // 40-high image turns about (20, 20).
                     if(RotationCenter == 0)
                     {
-                        RotationCenter = (int)ActualHeight / 2;
+                        RotationCenter = Dispatcher.Invoke(() => (int)ActualHeight / 2);
                     }
                     // Steps 30 degrees every 100 ms: 12 steps, or about 1.2 s, per full turn. The
                     // modulo wraps 330 + 30 back to 0.

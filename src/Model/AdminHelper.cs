@@ -92,9 +92,10 @@ namespace MusicShareClient.Model
             }
             catch (Exception e)
             {
-                // If the start fails, for example because elevation was declined, AdminInterface
-                // stays null.
+                // If the start fails, for example because elevation was declined, the exception
+                // (a Win32Exception) reaches the caller and the next use tries again.
                 Logger.Error("Exception CreateChannel: " + e.Message);
+                throw;
             }
         }
 

@@ -265,7 +265,7 @@ namespace MusicShareClient.Model
         /// <summary>
         /// Creates an event queue, subscribes it to "/norlanor/shares", then polls it without pause.
         /// It returns only when a read reports ConnectionProblem, an earlier step fails, or
-        /// something throws.
+        /// something throws; a throw also reports the zone disconnected.
         /// </summary>
         public void SubscribeForContentDirectoryShare()
         {
@@ -316,6 +316,7 @@ namespace MusicShareClient.Model
             {
                 Trace.WriteLine(ex.Message);
                 Logger.Error("Exception: " + System.Reflection.MethodBase.GetCurrentMethod() + ": " + ex.Message);
+                _zoneManager.IsConnected = false;
             }
         }
 
@@ -328,39 +329,53 @@ namespace MusicShareClient.Model
         }
         /// <summary>
         /// Runs the queued tasks in order on a background task. ChangeCommited goes false at the
-        /// start and true when the task finishes.
+        /// start and true when the task finishes, even if a task throws.
         /// </summary>
         public void CommitChanges()
         {
             ChangeCommited = false;
             FailedItem = new List<object>();
+            // The queue is taken and dropped here, whatever the outcome. Work that AddShare queues
+            // while the task runs stays in WorkList for the next commit.
+            var workList = WorkList.ToList();
+            WorkList.Clear();
             Task.Factory.StartNew(() =>
                 {
-                    foreach (var item in WorkList)
+                    var failedAdds = new List<object>();
+                    try
                     {
-                        switch (item.What)
+                        foreach (var item in workList)
                         {
-                            case TaskToDo.Action.Add:
-                                AddShareWork(item.Path);
-                                // Every Add and AddNetwork item is recorded whatever its own
-                                // outcome. The list is emptied only if UpdateZone succeeds, so
-                                // after a failed update it holds all queued adds and no removals.
-                                FailedItem.Add(item.Path);
-                                break;
-                            case TaskToDo.Action.AddNetwork:
-                                _zoneManager.AddShareToZone(item.Share as NetworkShare, false);
-                                FailedItem.Add(item.Share);
-                                break;
-                            case TaskToDo.Action.Remove:
-                                _zoneManager.RemoveShareFromZone(item.Share, false);
-                                break;
+                            switch (item.What)
+                            {
+                                case TaskToDo.Action.Add:
+                                    // Every Add and AddNetwork item is recorded before it runs. If
+                                    // UpdateZone succeeds, only the adds whose share could not be
+                                    // created stay listed; otherwise the list holds all queued adds
+                                    // up to the end or the exception, and no removals.
+                                    FailedItem.Add(item.Path);
+                                    if (!AddShareWork(item.Path))
+                                        failedAdds.Add(item.Path);
+                                    break;
+                                case TaskToDo.Action.AddNetwork:
+                                    FailedItem.Add(item.Share);
+                                    _zoneManager.AddShareToZone(item.Share as NetworkShare, false);
+                                    break;
+                                case TaskToDo.Action.Remove:
+                                    _zoneManager.RemoveShareFromZone(item.Share, false);
+                                    break;
+                            }
                         }
+                        Success = _zoneManager.UpdateZone();
+                        if(Success)
+                            FailedItem = failedAdds;
+                        Success &= failedAdds.Count == 0;
                     }
-                    Success = _zoneManager.UpdateZone();
-                    if(Success)
-                        FailedItem.Clear();
-                    // The queue is dropped whether or not the update succeeded.
-                    WorkList.Clear();
+                    catch (Exception ex)
+                    {
+                        Logger.Error("Exception: " + System.Reflection.MethodBase.GetCurrentMethod() + ": " + ex.Message);
+                        Success = false;
+                    }
                     ChangeCommited = true;
                 });
         }

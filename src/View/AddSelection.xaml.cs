@@ -177,7 +177,7 @@ namespace MusicShareClient.View
 
             var dialogResult = dialog.ShowDialog();
 
-            System.Diagnostics.Trace.WriteLine("SelectedPath: ", dialog.SelectedPath);
+            System.Diagnostics.Trace.WriteLine("SelectedPath: " + dialog.SelectedPath);
             // Returns null on cancel. Otherwise it returns SelectedPath, which may be empty.
             return dialogResult != System.Windows.Forms.DialogResult.OK
                        ? null

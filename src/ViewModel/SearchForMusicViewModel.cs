@@ -123,9 +123,6 @@ namespace MusicShareClient.ViewModel
                                     {
                                         return;
                                     }
-
-                                    _zoneInstance.WorkList.Clear(); 
-                                    return;
                                 }
                             }
                         }
@@ -249,8 +246,8 @@ namespace MusicShareClient.ViewModel
                         }
 
 
-                        //Remove Share URI
-                        var folder = new DirectoryInfo(task.Share.LocalPath).FullName;
+                        //Remove Share URI; a share on another computer has only its network path
+                        var folder = new DirectoryInfo(task.Share.LocalPath ?? new Uri(task.Share.NetworkPath).LocalPath).FullName;
 
                         //Now remove the the path where child and the new folder path are the same
                         if (folder.StartsWith(dir.FullName))

@@ -87,6 +87,43 @@ namespace MusicShareClient.Tests
         }
 
         [Fact]
+        public void AFolderWhoseShareFailsIsReportedAndOneQueuedMeanwhileWaitsForTheNextCommit()
+        {
+            var provider = TestZone.Connect(UpnpZoneProvider.Instance);
+            var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            var refused = Directory.CreateDirectory(Path.Combine(root, "Refused")).FullName;
+            var broken = Directory.CreateDirectory(Path.Combine(root, "Broken")).FullName;
+            var first = Directory.CreateDirectory(Path.Combine(root, "First")).FullName;
+            var later = Directory.CreateDirectory(Path.Combine(root, "Later")).FullName;
+            try
+            {
+                TestZone.Admin.Creating = path => path != refused;
+                provider.AddShare(refused);
+                TestZone.Commit(provider, false);
+                Assert.Equal(new object[] { refused }, provider.FailedItem);
+
+                TestZone.Admin.Creating = path => { throw new TimeoutException(); };
+                provider.AddShare(broken);
+                TestZone.Commit(provider, false);
+                Assert.Equal(new object[] { broken }, provider.FailedItem);
+
+                // The user adds another folder while the commit runs.
+                TestZone.Admin.Creating = path => path != first || !provider.AddShare(later);
+                provider.AddShare(first);
+                TestZone.Commit(provider);
+                Assert.Equal(later, Assert.Single(provider.WorkList).Path);
+                TestZone.Commit(provider);
+                Assert.Equal(new[] { "First", "Later" }, TestZone.Read().Select(s => s.title));
+            }
+            finally
+            {
+                TestZone.Admin.Creating = null;
+                TestZone.Write();
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
         public void TheITunesFolderIsReadFromTheLibrary()
         {
             var library = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic) + @"\iTunes\iTunes Music Library.xml";

@@ -75,7 +75,7 @@ namespace MusicShareClient.Tests
             return new Share { uri = uri, title = title, userName = "guest", password = "secret" };
         }
 
-        public static void Commit(UpnpZoneProvider provider)
+        public static void Commit(UpnpZoneProvider provider, bool succeeds = true)
         {
             var done = new ManualResetEventSlim();
             PropertyChangedEventHandler committed = (sender, e) =>
@@ -87,7 +87,7 @@ namespace MusicShareClient.Tests
             provider.CommitChanges();
             Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
             provider.PropertyChanged -= committed;
-            Assert.True(provider.Success);
+            Assert.Equal(succeeds, provider.Success);
         }
 
         public static object Field(object owner, string name)
@@ -115,8 +115,15 @@ namespace MusicShareClient.Tests
         public readonly List<string> Created = new List<string>();
         public readonly List<string> Removed = new List<string>();
 
+        /// <summary>
+        /// When set, it is asked first for each path: false refuses the share, and it may throw.
+        /// </summary>
+        public Func<string, bool> Creating;
+
         public bool CreateShare(string shareName, string path)
         {
+            if (Creating != null && !Creating(path))
+                return false;
             Taken.Add(shareName);
             Created.Add(shareName + "=" + path);
             return true;

@@ -37,9 +37,10 @@ namespace MusicShareClient.Model.Helpers
                 var progress = finder.CreateAsyncFind("urn:schemas-dalranix-com:device:Zone:1", 0, callback);
                 finder.StartAsyncFind(progress);
 
-                // Waits at most 30 seconds for a device or the search end. On timeout, Dev is null
-                // and a new search starts.
+                // Waits at most 30 seconds for a device or the search end, then cancels this pass's
+                // search. On timeout, Dev is null and a new search starts.
                 autoResetEvent.WaitOne(TimeSpan.FromSeconds(30));
+                finder.CancelAsyncFind(progress);
                 // Only one queued device is examined per pass. Any others stay queued for later
                 // passes.
                 var dev = callback.Dev;
@@ -59,9 +60,6 @@ namespace MusicShareClient.Model.Helpers
                             {
                                 if (networkAction2.Active)
                                 {
-                                    // The search is cancelled only here, once an active zone is
-                                    // found.
-                                    finder.CancelAsyncFind(progress);
                                     if (ContentDirectoryService != null && ZoneService != null)
                                         break;
                                 }

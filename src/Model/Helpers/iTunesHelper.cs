@@ -80,6 +80,10 @@ namespace MusicShareClient.Model.Helpers
                 Trace.WriteLine(e.Message);
                 return ("");
             }
+            finally
+            {
+                xTextReader.Close();
+            }
             return ("");
         }
     }
