@@ -275,7 +275,7 @@ namespace MusicShareClient.Model
                 UPnPCreateSubscribeQueue Q = new UPnPCreateSubscribeQueue();
                 if (_uPnPHelper.InvokeActionOnContentDirectory(Q) == UPnPHelper.ActionStatus.Success)
                 {
-                    UPnPSubscribe S = new UPnPSubscribe(Q.QueueID, "/norlanor/shares");
+                    UPnPSubscribe S = new UPnPSubscribe(Q.QueueID, ShareListManager.DatabasePath);
                     if (_uPnPHelper.InvokeActionOnContentDirectory(S) == UPnPHelper.ActionStatus.Success)
                     {
                         UPnPReadSubscribeQueue Q2 = new UPnPReadSubscribeQueue(Q.QueueID);

@@ -153,7 +153,7 @@ namespace MusicShareClient.Model.Helpers
             if (ZonePreModificationShareList != null)
                 currentValue = "<item><x:x_norlanor_value>" + ContentToJson(ZonePreModificationShareList) + "</x:x_norlanor_value></item>";
             var newValue = "<item><x:x_norlanor_value>" + ContentToJson(ZoneShareList) + "</x:x_norlanor_value></item>";
-            Logger.Info("UpdateContentDb: DatabasePath: /norlanor/shares");
+            Logger.Info("UpdateContentDb: DatabasePath: " + DatabasePath);
             var action = new UPnPUpdateObject(DatabasePath, currentValue, newValue);
             return _uPnPHelper.InvokeActionOnContentDirectory(action);
         }
@@ -180,7 +180,7 @@ namespace MusicShareClient.Model.Helpers
         private List<Share> GetServerDb()
         {
             var soap = new XmlDocument();
-            var action = new UPnPBrowse("BrowseMetadata", DatabasePath);
+            var action = new UPnPBrowse(UPnPBrowse.BROWSEMETADATA, DatabasePath);
 
             if (_uPnPHelper.InvokeActionOnContentDirectory(action) == UPnPHelper.ActionStatus.Success)
             {
