@@ -14,6 +14,6 @@ namespace MusicShareClient
         Share ShareInfo();
         dynamic ShareInfoJson();
         bool updateJsonShare(dynamic jsonObj);
-        bool Compare(Share ss);
+        bool Compare(Share share);
     }
 }

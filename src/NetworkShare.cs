@@ -182,9 +182,9 @@ namespace MusicShareClient
             };
         }
 
-        public bool Compare(Share ss)
+        public bool Compare(Share share)
         {
-            return ss.Compare(this);
+            return share.Compare(this);
         }
 
         private void CheckIfOnline()

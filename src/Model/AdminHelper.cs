@@ -144,15 +144,15 @@ namespace MusicShareClient.Model
             return shareName;
         }
 
-        public void RemoveShareFromWindows(INorlaNorSharable it)
+        public void RemoveShareFromWindows(INorlaNorSharable share)
         {
-            if (it == null)
-                throw new ArgumentNullException("it");
+            if (share == null)
+                throw new ArgumentNullException("share");
             // Shares belonging to another host are skipped. Only the share's machine name is
             // upper-cased before comparing.
-            if (it.MachineName.ToUpper() != Environment.MachineName)
+            if (share.MachineName.ToUpper() != Environment.MachineName)
                 return;
-            AdminInterface.RemoveShare(it.NetworkPath);
+            AdminInterface.RemoveShare(share.NetworkPath);
         }
 
         public static bool IsAMappedDrive(string path)

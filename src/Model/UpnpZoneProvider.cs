@@ -153,7 +153,7 @@ namespace MusicShareClient.Model
         /// </summary>
         public bool AddShare(string path)
         {
-            bool sucess = false;
+            bool removalQueued = false;
             if (path == null) throw new ArgumentNullException("path");
             if (IsRootFolder(path) || IsCurrentlyShared(path)) return true;
             WorkList.Add(new TaskToDo() { What = TaskToDo.Action.Add, Path = path });
@@ -169,10 +169,10 @@ namespace MusicShareClient.Model
                 if ((contentShareDi.FullName + @"\").Contains(newShareDi.FullName + @"\"))
                 {
                     WorkList.Add(new TaskToDo() { What = TaskToDo.Action.Remove, Share = contentShare });
-                    sucess = true;
+                    removalQueued = true;
                 }
             }
-            return sucess;
+            return removalQueued;
         }
 
         /// <summary>
@@ -181,23 +181,23 @@ namespace MusicShareClient.Model
         /// </summary>
         public bool AddShare(NetworkShare shareToAdd)
         {
-            bool sucess = false;
+            bool removalQueued = false;
             if (shareToAdd == null) throw new ArgumentNullException("shareToAdd");
             if (IsCurrentlyShared(shareToAdd)) return true;
             var oo = new TaskToDo() { What = TaskToDo.Action.AddNetwork, Share = shareToAdd };
             WorkList.Add(oo);
-            Uri newShareUi = new Uri(shareToAdd.NetworkPath);
+            Uri newShareUri = new Uri(shareToAdd.NetworkPath);
             foreach (var contentShare in Content.Where(s => s.NetworkPath != null))
             {
                 Uri contentShareUri = new Uri(contentShare.NetworkPath);
                 // One trailing slash on both sides stops ".../music2/" from matching ".../music/".
-                if ((contentShareUri.AbsoluteUri.TrimEnd('/') + "/").Contains(newShareUi.AbsoluteUri.TrimEnd('/') + "/"))
+                if ((contentShareUri.AbsoluteUri.TrimEnd('/') + "/").Contains(newShareUri.AbsoluteUri.TrimEnd('/') + "/"))
                 {
                     WorkList.Add(new TaskToDo() { What = TaskToDo.Action.Remove, Share = contentShare });
-                    sucess = true;
+                    removalQueued = true;
                 }
             }
-            return sucess;
+            return removalQueued;
         }
 
         
@@ -272,24 +272,24 @@ namespace MusicShareClient.Model
             Trace.WriteLine("Subscribed for listening network share changes");
             try
             {
-                UPnPCreateSubscribeQueue Q = new UPnPCreateSubscribeQueue();
-                if (_uPnPHelper.InvokeActionOnContentDirectory(Q) == UPnPHelper.ActionStatus.Success)
+                UPnPCreateSubscribeQueue createQueue = new UPnPCreateSubscribeQueue();
+                if (_uPnPHelper.InvokeActionOnContentDirectory(createQueue) == UPnPHelper.ActionStatus.Success)
                 {
-                    UPnPSubscribe S = new UPnPSubscribe(Q.QueueID, ShareListManager.DatabasePath);
-                    if (_uPnPHelper.InvokeActionOnContentDirectory(S) == UPnPHelper.ActionStatus.Success)
+                    UPnPSubscribe subscribe = new UPnPSubscribe(createQueue.QueueID, ShareListManager.DatabasePath);
+                    if (_uPnPHelper.InvokeActionOnContentDirectory(subscribe) == UPnPHelper.ActionStatus.Success)
                     {
-                        UPnPReadSubscribeQueue Q2 = new UPnPReadSubscribeQueue(Q.QueueID);
+                        UPnPReadSubscribeQueue readQueue = new UPnPReadSubscribeQueue(createQueue.QueueID);
                         while (true)
                         {
-                            var result = _uPnPHelper.InvokeActionOnContentDirectory(Q2);
+                            var result = _uPnPHelper.InvokeActionOnContentDirectory(readQueue);
                             if (result == UPnPHelper.ActionStatus.Success)
                             {
-                                if (!string.IsNullOrEmpty(Q2.Events))
+                                if (!string.IsNullOrEmpty(readQueue.Events))
                                 {
                                     // An empty event list such as "[]" strips to nothing and
                                     // triggers no refresh.
-                                    string st = Q2.Events.Replace("[", string.Empty).Replace("]", string.Empty).Trim();
-                                    if (!st.Equals(string.Empty))
+                                    string events = readQueue.Events.Replace("[", string.Empty).Replace("]", string.Empty).Trim();
+                                    if (!events.Equals(string.Empty))
                                     {
                                         Logger.Info("Content change.");
                                         _zoneManager.Refresh();
@@ -420,11 +420,11 @@ namespace MusicShareClient.Model
                     DirectoryDuplicatedFrom = sharePath;
                     return true;
                 }
-                var pss = new DirectoryInfo(sharePath);
-                var ss = new DirectoryInfo(path);
+                var shareDi = new DirectoryInfo(sharePath);
+                var pathDi = new DirectoryInfo(path);
                 // DirectoryInfo resolves relative paths against the current directory before
                 // comparing.
-                if ((ss.FullName + @"\").Contains(pss.FullName + @"\"))
+                if ((pathDi.FullName + @"\").Contains(shareDi.FullName + @"\"))
                 {
                     DirectoryDuplicatedFrom = sharePath;
                     return true;//found directory is child of another

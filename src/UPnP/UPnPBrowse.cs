@@ -8,9 +8,9 @@ namespace UPnP
 	/// </summary>
 	class UPnPBrowse : UPnPServiceAction
 	{
-		public UPnPBrowse(string browseflag, string Path) : base("Browse", 6)
+		public UPnPBrowse(string browseflag, string path) : base("Browse", 6)
 		{
-			ObjectID = Path;
+			ObjectID = path;
 			BrowseFlag = browseflag;
 			Filter = "*";
 			StartingIndex = "0";

@@ -15,7 +15,7 @@ namespace MusicShareClient.View
         /// </summary>
         public string Result;
         private readonly SearchForMusicViewModel _viewModel;
-        private string _sortFeild;
+        private string _sortField;
         private ListSortDirection _sortDirection;
         public SearchForMusic()
         {
@@ -23,10 +23,10 @@ namespace MusicShareClient.View
             this._viewModel = new SearchForMusicViewModel();
             this.DataContext = this._viewModel;
             this._viewModel.PropertyChanged += ViewModelPropertyChanged;
-            this._sortFeild = "Folder";
+            this._sortField = "Folder";
             this._sortDirection = ListSortDirection.Ascending;
             // The initial sort must match the field and direction SortClick starts toggling from.
-            this.SortList(this._sortFeild, this._sortDirection);
+            this.SortList(this._sortField, this._sortDirection);
         }
 
         private void ViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -51,25 +51,25 @@ namespace MusicShareClient.View
             // Tag holds the bound property name, which is used as the sort path.
             var by = column.Tag as string;
             // Clicking the current column flips its direction; any other column starts ascending.
-            if (by == this._sortFeild)
+            if (by == this._sortField)
             {
                 this._sortDirection = this._sortDirection == ListSortDirection.Ascending ? ListSortDirection.Descending : ListSortDirection.Ascending;
             } else
             {
-                this._sortFeild = by;
+                this._sortField = by;
                 this._sortDirection = ListSortDirection.Ascending;
             }
-            this.SortList(this._sortFeild, this._sortDirection);
+            this.SortList(this._sortField, this._sortDirection);
         }
 
-        private void SortList(string feild, ListSortDirection dir)
+        private void SortList(string field, ListSortDirection dir)
         {
             // Clearing first keeps one sort description, so only the chosen column sets the order.
             if (this.List.Items.SortDescriptions.Count > 0)
             {
                 this.List.Items.SortDescriptions.Clear();
             }
-            this.List.Items.SortDescriptions.Add(new SortDescription(feild, dir));
+            this.List.Items.SortDescriptions.Add(new SortDescription(field, dir));
         }
     }
 }

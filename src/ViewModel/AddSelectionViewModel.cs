@@ -27,7 +27,7 @@ namespace MusicShareClient.ViewModel
         private bool _myMusicRdioBtn;
         private bool _iTunesRdioBtn;
         private bool _specificFolderRdioBtn;
-        private bool SearchForMusicRdioBtn_;
+        private bool _searchForMusicRdioBtn;
         private DelegateCommand _nextCmd;
 
         #endregion
@@ -133,7 +133,7 @@ namespace MusicShareClient.ViewModel
         }
         public bool SearchForMusicRdioBtn
         {
-            get { return SearchForMusicRdioBtn_; }
+            get { return _searchForMusicRdioBtn; }
             set
             {
                 if (value)
@@ -143,7 +143,7 @@ namespace MusicShareClient.ViewModel
                     SpecificFolderRdioBtn = false;
                 }
 
-                SearchForMusicRdioBtn_ = value;
+                _searchForMusicRdioBtn = value;
                 HelpText = SearchHelpText;
                 OnPropertyChanged("SearchForMusicRdioBtn");
             }
@@ -250,7 +250,7 @@ namespace MusicShareClient.ViewModel
         /// An empty work list means the share is already covered by DirectoryDuplicatedFrom.
         /// Returning FailRootDrive makes the view prompt for another folder.
         /// </summary>
-        private AddPathReason OpenPopUp(NetworkShare path)
+        private AddPathReason OpenPopUp(NetworkShare share)
         {
             if (_zoneInstance.WorkList.Count == 0)
             {
@@ -258,7 +258,7 @@ namespace MusicShareClient.ViewModel
                 {
                     Purpose = "Duplicate Share",
                     Message = string.Format("\"{0}\" is already shared by \"{1}\". There is no need to share this folder.",
-                                            path.NetworkPath, _zoneInstance.DirectoryDuplicatedFrom),
+                                            share.NetworkPath, _zoneInstance.DirectoryDuplicatedFrom),
                     Owner = Application.Current.MainWindow
                 };
 
@@ -267,7 +267,7 @@ namespace MusicShareClient.ViewModel
             }
                                 
             // Throws UriFormatException unless NetworkPath is an absolute URI or UNC path.
-            var uri = new Uri(path.NetworkPath);
+            var uri = new Uri(share.NetworkPath);
             var msg = String.Format(
                 "\"{0}\" contains items that are already being shared. The following shared folders will be removed to prevent duplicates in your library.",
                 uri.LocalPath);

@@ -110,11 +110,11 @@ namespace MusicShareClient.ViewModel
                         // instead of the raw item path.
                         if (AdminHelper.IsAMappedDrive(item.Path))
                         {
-                            var passWordDialog = new PasswordDialog(item.Path) { Owner = Application.Current.MainWindow };
-                            passWordDialog.ShowDialog();
-                            if (passWordDialog.Successful)
+                            var passwordDialog = new PasswordDialog(item.Path) { Owner = Application.Current.MainWindow };
+                            passwordDialog.ShowDialog();
+                            if (passwordDialog.Successful)
                             {
-                                if (_zoneInstance.AddShare(passWordDialog.Share))
+                                if (_zoneInstance.AddShare(passwordDialog.Share))
                                 {
                                     // True means the user cancelled the duplicate dialog and the
                                     // work list was dropped, so the remaining items are not

@@ -231,13 +231,13 @@ namespace MusicShareClient.Model.Helpers
                     return false;
                 var found = false;
                 var j = 0;
-                foreach (var ss in lst)
+                foreach (var zoneShare in lst)
                 {
                     found = false;
                     var i = 0;
                     foreach (var sharable in ZoneShareList)
                     {
-                        if (sharable.Compare(ss))
+                        if (sharable.Compare(zoneShare))
                         {
                             found = true;
                             break;
@@ -245,11 +245,11 @@ namespace MusicShareClient.Model.Helpers
                         i++;
                     }
                     // i is the matched entry's position. JsonObjList[j] is the raw object parsed
-                    // at the same position as ss.
+                    // at the same position as zoneShare.
                     if (found)
                         ZoneShareList[i].updateJsonShare(JsonObjList[j]);
                     else
-                        ZoneShareList.Add(new NetworkShare(ss, JsonObjList[j]));
+                        ZoneShareList.Add(new NetworkShare(zoneShare, JsonObjList[j]));
 
                     j++;
                 }
@@ -278,9 +278,9 @@ namespace MusicShareClient.Model.Helpers
                 if (lst == null)
                     return;
                 var j = 0;
-                foreach (var ss in lst)
+                foreach (var zoneShare in lst)
                 {
-                    ZoneShareList.Add(new NetworkShare(ss, JsonObjList[j]));
+                    ZoneShareList.Add(new NetworkShare(zoneShare, JsonObjList[j]));
                     j++;
                 }
             }

@@ -49,16 +49,16 @@ namespace MusicShareClient.Model.Helpers
                     Logger.Info("dev found. FriendlyName: " + dev.FriendlyName);
                     ContentDirectoryService = FindInUPnPTree(dev, FindContentDirectory);
                     ZoneService = FindInUPnPTree(dev, FindZoneService);
-                    var networkAction = new UPnPGetSystemID();
-                    var networkAction2 = new UPnPGetActive();
+                    var systemIdAction = new UPnPGetSystemID();
+                    var activeAction = new UPnPGetActive();
 
-                    if (InvokeAction(ZoneService, networkAction) == ActionStatus.Success)
+                    if (InvokeAction(ZoneService, systemIdAction) == ActionStatus.Success)
                     {
-                        if (InvokeAction(ZoneService, networkAction2) == ActionStatus.Success)
+                        if (InvokeAction(ZoneService, activeAction) == ActionStatus.Success)
                         {
-                            if (networkAction.SystemID != "")
+                            if (systemIdAction.SystemID != "")
                             {
-                                if (networkAction2.Active)
+                                if (activeAction.Active)
                                 {
                                     if (ContentDirectoryService != null && ZoneService != null)
                                         break;

@@ -24,9 +24,9 @@ namespace MusicShareClient.Model.JSON
 // ReSharper restore InconsistentNaming
 
         [SuppressMessage("ReSharper", "UnusedMember.Global")]
-        public bool Compare(INorlaNorSharable ss)
+        public bool Compare(INorlaNorSharable sharable)
         {
-            var share = ss.ShareInfo();
+            var share = sharable.ShareInfo();
             return (share.userName == userName &&
                     share.password == password &&
                     share.uri == uri &&
