@@ -184,8 +184,7 @@ namespace MusicShareClient.Model
             bool removalQueued = false;
             if (shareToAdd == null) throw new ArgumentNullException("shareToAdd");
             if (IsCurrentlyShared(shareToAdd)) return true;
-            var oo = new TaskToDo() { What = TaskToDo.Action.AddNetwork, Share = shareToAdd };
-            WorkList.Add(oo);
+            WorkList.Add(new TaskToDo() { What = TaskToDo.Action.AddNetwork, Share = shareToAdd });
             Uri newShareUri = new Uri(shareToAdd.NetworkPath);
             foreach (var contentShare in Content.Where(s => s.NetworkPath != null))
             {

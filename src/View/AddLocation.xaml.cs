@@ -152,7 +152,7 @@ namespace MusicShareClient.View {
             Dispatcher.BeginInvoke((ThreadStart) (() => {
                 var info = new Popup {                    
                     Purpose = "Problem Adding Share (UPnP)",
-                    Message = string.Format("{0}", _pathSelected),
+                    Message = _pathSelected,
                     Owner = Application.Current.MainWindow
                 };
 

@@ -55,13 +55,13 @@ namespace MusicShareClient.View
 
         private void CancelBtnClick(object sender, RoutedEventArgs e)
         {
-            Logger.Info(string.Format("Cancel button clicked"));
+            Logger.Info("Cancel button clicked");
             this.Close();
         }
 
         private void NextBtnClick(object sender, RoutedEventArgs e)
         {
-            Logger.Info(string.Format("Next button clicked"));
+            Logger.Info("Next button clicked");
 
             //Might be an inclusive action, so check that we have admin provilege at this time
 

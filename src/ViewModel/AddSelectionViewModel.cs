@@ -192,11 +192,11 @@ namespace MusicShareClient.ViewModel
         /// </summary>
         public void NextCmdExecute(object i)
         {
-            Logger.Info(string.Format("NextCmdExecute"));
+            Logger.Info("NextCmdExecute");
 
             if (MyMusicRdioBtn)
             {
-                Logger.Info(string.Format("My Music selected"));
+                Logger.Info("My Music selected");
 
                 var mypath = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
                 // OpenPopUp runs only when AddShare returns true, and its result is not used on
@@ -209,14 +209,14 @@ namespace MusicShareClient.ViewModel
             }
             else if (iTunesRdioBtn)
             {
-                Logger.Info(string.Format("iTunes selected"));
+                Logger.Info("iTunes selected");
 
                 if (_zoneInstance.AddShare(_zoneInstance.ItunesLocation)) OpenPopUp(_zoneInstance.ItunesLocation);
 
                 GoToAddLocation = true;
             }
-            else if (SpecificFolderRdioBtn) Logger.Info(string.Format("Specific folder selected"));
-            else if (SearchForMusicRdioBtn) Logger.Info(string.Format("SearchForMusic selected"));
+            else if (SpecificFolderRdioBtn) Logger.Info("Specific folder selected");
+            else if (SearchForMusicRdioBtn) Logger.Info("SearchForMusic selected");
         }
         
         /// <summary>
@@ -288,7 +288,7 @@ namespace MusicShareClient.ViewModel
                 }
 
                 var folder = new Uri(s.Share.NetworkPath).LocalPath;
-                duplicate += String.Format("{0}", folder);
+                duplicate += folder;
                 i++;
             }
 
@@ -299,10 +299,9 @@ namespace MusicShareClient.ViewModel
                 Owner = Application.Current.MainWindow
             };
 
-            var ret = popup.ShowDialog();
             // Only an explicit false clears the whole work list, so AddPath then reports Fail and
             // nothing is committed.
-            if ((ret == false)) { _zoneInstance.WorkList.Clear(); }
+            if (popup.ShowDialog() == false) { _zoneInstance.WorkList.Clear(); }
 
             return AddPathReason.Success;
         }
@@ -356,12 +355,12 @@ namespace MusicShareClient.ViewModel
                 // Strips the selected folder's parent so each entry starts with the selected
                 // folder's name. With C:\Music\Rock selected (13 chars, name 4),
                 // C:\Music\Rock\Live becomes Substring(9), "Rock\Live".
-                var shr = (new DirectoryInfo(s.Share.LocalPath).FullName);
+                var shr = new DirectoryInfo(s.Share.LocalPath).FullName;
                 if(shr.StartsWith(userFolder.FullName))
                 {
-                    shr = shr.Substring(userFolder.FullName.Count() - userFolder.Name.Count());
+                    shr = shr.Substring(userFolder.FullName.Length - userFolder.Name.Length);
                 }
-                duplicate += String.Format("{0}", shr);
+                duplicate += shr;
                 i++;
             }
 
@@ -372,8 +371,7 @@ namespace MusicShareClient.ViewModel
                 Owner = Application.Current.MainWindow
             };
 
-            var ret = popup.ShowDialog();
-            if ((ret == false)) { _zoneInstance.WorkList.Clear(); }
+            if (popup.ShowDialog() == false) { _zoneInstance.WorkList.Clear(); }
             return AddPathReason.Success;
         }
         #endregion // POPUPs

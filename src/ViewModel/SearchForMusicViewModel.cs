@@ -253,10 +253,10 @@ namespace MusicShareClient.ViewModel
                         if (folder.StartsWith(dir.FullName))
                         {
                             //Remove only the children of the new parent folder, but not the parent folder
-                            folder = folder.Substring((dir.FullName).Count() - (dir.Name).Count());
+                            folder = folder.Substring(dir.FullName.Length - dir.Name.Length);
                         }
 
-                        folders += string.Format("{0}", folder);
+                        folders += folder;
                         n++;
                     }
                 }

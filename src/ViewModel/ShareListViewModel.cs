@@ -56,8 +56,7 @@ namespace MusicShareClient.ViewModel {
                     Owner = System.Windows.Application.Current.MainWindow
                 };
 
-                var ret = info.ShowDialog();
-                if ((ret == false)) {
+                if (info.ShowDialog() == false) {
                     return true;
                 }
 
@@ -125,7 +124,7 @@ namespace MusicShareClient.ViewModel {
             else if (e.PropertyName == "SharesChanged") {
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(
                     (System.Threading.ThreadStart) (() => {
-                        ShareList = new System.Collections.ObjectModel.ObservableCollection<INorlaNorSharable>((_zoneInstance.Content));
+                        ShareList = new System.Collections.ObjectModel.ObservableCollection<INorlaNorSharable>(_zoneInstance.Content);
                     })
                 );
             }

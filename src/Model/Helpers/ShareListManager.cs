@@ -130,8 +130,7 @@ namespace MusicShareClient.Model.Helpers
         public bool UpdateZone()
         {
             _firstAdd = true;
-            var result = UpdateContentDb();
-            if (result != UPnPHelper.ActionStatus.Success) {
+            if (UpdateContentDb() != UPnPHelper.ActionStatus.Success) {
                 Logger.Error("UpdateContentDb failed");
                 ZoneShareList = ZonePreModificationShareList;
                 return false;
@@ -170,11 +169,10 @@ namespace MusicShareClient.Model.Helpers
             var jsonObjList = content.Select(share => share.ShareInfoJson()).ToList();
 
             var serializer = new JavaScriptSerializer();
-            var jsonMain = " { \"type\": \"norlanorDatabaseNetworkShares\", "
+            return " { \"type\": \"norlanorDatabaseNetworkShares\", "
                            + "\"norlanorDatabaseNetworkShares\" : { "
                                + "\"shares\" :" + serializer.Serialize(jsonObjList)
                                               + " } } ";
-            return jsonMain;
         }
 
         private List<Share> GetServerDb()
@@ -204,8 +202,7 @@ namespace MusicShareClient.Model.Helpers
                         JsonObjList.Clear();
                         foreach (var o in objects)
                         {
-                            var obj = serializer.Deserialize<dynamic>(o);
-                            JsonObjList.Add(obj);
+                            JsonObjList.Add(serializer.Deserialize<dynamic>(o));
                         }
                         return lst;
                     }
